@@ -1,0 +1,10 @@
+namespace Agent
+{
+    /// <summary>
+    /// Advanced endpoint data reported with the session host status in
+    /// SessionHostInformation.AdvancedEp.
+    /// </summary>
+    public class AdvancedEpData
+    {
+    }
+}
