@@ -30,7 +30,8 @@ namespace Tests
         public void GetSessionsIsEmptyWhenTheEnumerationFails()
         {
             var folder = Directory.GetCurrentDirectory();
-            Directory.SetCurrentDirectory(Directory.CreateTempSubdirectory().FullName);
+            var empty = Directory.CreateTempSubdirectory();
+            Directory.SetCurrentDirectory(empty.FullName);
             try
             {
                 Assert.Empty(Sessions.GetSessions());
@@ -38,6 +39,7 @@ namespace Tests
             finally
             {
                 Directory.SetCurrentDirectory(folder);
+                empty.Delete();
             }
         }
 
