@@ -46,12 +46,16 @@ static size_t target_length(const uint16_t *target)
     return length;
 }
 
+static const char *credential_folder(void)
+{
+    const char *folder = getenv("ADVAPI32_CREDENTIALS");
+    return folder && *folder ? folder : "/tmp/advapi32-credentials";
+}
+
 /* The file of a target: letters, digits, '-', '_' and '@' stay, every other unit is %XXXX. */
 static char *credential_path(const uint16_t *target)
 {
-    const char *folder = getenv("ADVAPI32_CREDENTIALS");
-    if (!folder || !*folder)
-        folder = "/tmp/advapi32-credentials";
+    const char *folder = credential_folder();
     char *path = malloc(strlen(folder) + 2 + 5 * target_length(target));
     char *end = path + sprintf(path, "%s/", folder);
     for (; *target; target++)
@@ -70,10 +74,8 @@ static char *credential_path(const uint16_t *target)
 int CredWrite(const CREDENTIAL *credential, uint32_t flags)
 {
     (void)flags;
+    mkdir(credential_folder(), 0700);
     char *path = credential_path(credential->TargetName);
-    *strrchr(path, '/') = '\0';
-    mkdir(path, 0700);
-    path[strlen(path)] = '/';
     FILE *file = fopen(path, "wb");
     free(path);
     if (!file)
