@@ -17,7 +17,7 @@ namespace Rds
         /// </summary>
         public class PerfSessionDatasClass
         {
-            public DateTime TimeStampUtc { get; set; } = System.DateTime.UtcNow;
+            public DateTime TimeStampUtc { get; set; } = DateTime.UtcNow;
             public float InputDelay { get; set; }
             public float TcpRtt { get; set; }
             public float UdpRtt { get; set; }
@@ -155,8 +155,7 @@ namespace Rds
 
         public static IntPtr OpenServer(String name)
         {
-            var serverHandle = WTSOpenServer(name);
-            return serverHandle;
+            return WTSOpenServer(name);
         }
 
         public static void CloseServer(IntPtr serverHandle)
@@ -170,9 +169,7 @@ namespace Rds
         /// </summary>
         public static bool LogoffSession(int id, bool waitForLogoff)
         {
-            var serverHandle = IntPtr.Zero;
-
-            serverHandle = Sessions.OpenServer(Environment.MachineName);
+            var serverHandle = Sessions.OpenServer(Environment.MachineName);
 
             IntPtr userPtr = IntPtr.Zero;
 
@@ -204,8 +201,7 @@ namespace Rds
         public static List<WtsSessionInformation> GetSessions()
         {
             var sessions = new List<WtsSessionInformation>();
-            var serverHandle = IntPtr.Zero;
-            serverHandle = Sessions.OpenServer(Environment.MachineName);
+            var serverHandle = Sessions.OpenServer(Environment.MachineName);
             IntPtr sessionInfoPtr = IntPtr.Zero;
 
             try
