@@ -1,5 +1,3 @@
-using System.Net.NetworkInformation;
-
 namespace Websockets
 {
   public class HostIdentifier

@@ -1,7 +1,6 @@
 using Agent;
 using System;
 using System.Reflection;
-using System.Security.Principal;
 
 namespace Websockets
 {
