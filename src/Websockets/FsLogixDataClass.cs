@@ -20,7 +20,7 @@ namespace Websockets
         /// Integer math truncates before the float conversion, so capacity 300 with 100 free gives
         /// 66, not 66.67. Zero capacity reports 1.
         /// </summary>
-        public float Usage => Capacity == 0 ? 1 : 1 * ((Capacity - FreeSpace) * 100 / Capacity);
+        public float Usage => Capacity == 0 ? 1 : (Capacity - FreeSpace) * 100 / Capacity;
 
         /// <summary>
         /// DateTime.MinValue marks a record that has not yet been stamped.
